@@ -76,6 +76,17 @@ namespace ParryExample
             }
         }
 
+        // Delante del pecho del enemigo, dentro del radio del golpe
+        public static Vector3 Front(Component enemy)
+        {
+            return enemy.transform.position + new Vector3(0.05f, 0.25f, -0.3f);
+        }
+
+        public static float Aura(Transform hand)
+        {
+            return hand.Find("ParryAura").GetComponent<Light>().intensity;
+        }
+
         private Transform Hand(string name, float x)
         {
             GameObject hand = Child(name, Rig, new Vector3(x, 1.2f, 0.3f));

@@ -22,7 +22,7 @@ namespace ParryExample
             _arena.Play(0.2f);
             Console.WriteLine("> press B");
             _arena.Press(_arena.RightController);
-            Console.WriteLine("  aura L=" + Aura(_arena.LeftHand) + " R=" + Aura(_arena.RightHand) +
+            Console.WriteLine("  aura L=" + Arena.Aura(_arena.LeftHand) + " R=" + Arena.Aura(_arena.RightHand) +
                 " vibration=" + _arena.RightController.LastVibration.Amplitude);
 
             Punch("left", _arena.LeftHand, 0);
@@ -30,7 +30,7 @@ namespace ParryExample
 
             Console.WriteLine("> press B again");
             _arena.Press(_arena.RightController);
-            Console.WriteLine("  aura L=" + Aura(_arena.LeftHand) + " R=" + Aura(_arena.RightHand));
+            Console.WriteLine("  aura L=" + Arena.Aura(_arena.LeftHand) + " R=" + Arena.Aura(_arena.RightHand));
             loader.Quit();
         }
 
@@ -39,7 +39,7 @@ namespace ParryExample
             Transform enemy = _arena.Enemies[index].transform;
             ShowEnemy(index);
             Console.WriteLine("> " + side + " fist swings into '" + enemy.name + "'");
-            _arena.Swing(hand, enemy.position + new Vector3(0.05f, 0.25f, -0.3f), 6);
+            _arena.Swing(hand, Arena.Front(enemy), 6);
             ShowEnemy(index);
             ShowTime();
             _arena.Play(0.5f);
@@ -60,11 +60,6 @@ namespace ParryExample
             Console.WriteLine("  timeScale=" + Time.timeScale + " HVRTimeManager.enabled=" + _arena.TimeManager.enabled +
                 " SlowmoManager.enabled=" + _arena.Slowmo.enabled +
                 " flash alpha=" + (flash == null ? 0f : flash.GetComponent<MeshRenderer>().material.color.a).ToString("F2"));
-        }
-
-        private static float Aura(Transform hand)
-        {
-            return hand.Find("ParryAura").GetComponent<Light>().intensity;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
         {
-            return GameObject.Scene.ToList().SelectMany(go => go.Components).OfType<T>().ToArray();
+            return GameObject.Scene.SelectMany(go => go.Components).OfType<T>().ToArray();
         }
 
         public static void Destroy(Object obj)
@@ -227,8 +227,8 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 position)
         {
-            Vector3 lo = bounds.min, hi = bounds.max;
-            return Vector3.Max(lo, Vector3.Min(hi, position));
+            Bounds box = bounds;
+            return Vector3.Max(box.min, Vector3.Min(box.max, position));
         }
     }
 

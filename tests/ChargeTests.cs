@@ -14,14 +14,14 @@ namespace ParryTests
             arena.RightController.SecondaryButtonState.Active = true;
             arena.Play(0.3f);
             Assert.Equal(1, Session.Count("Parry charged"));
-            Assert.True(Session.Aura(arena.LeftHand) > 0.8f);
+            Assert.True(Arena.Aura(arena.LeftHand) > 0.8f);
             Assert.Equal(0.35f, arena.LeftController.LastVibration.Amplitude);
 
             arena.RightController.SecondaryButtonState.Active = false;
             arena.Play(0.1f);
             arena.Press(arena.LeftController);
-            Assert.Equal(0f, Session.Aura(arena.LeftHand));
-            Assert.Equal(0f, Session.Aura(arena.RightHand));
+            Assert.Equal(0f, Arena.Aura(arena.LeftHand));
+            Assert.Equal(0f, Arena.Aura(arena.RightHand));
         }
 
         [Fact]

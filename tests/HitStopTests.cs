@@ -12,7 +12,7 @@ namespace ParryTests
             Arena arena = Session.Charged();
             arena.TimeManager.enabled = false;
             Time.timeScale = 0.8f;
-            arena.Swing(arena.LeftHand, Session.Front(arena.Enemies[0]), 6);
+            arena.Swing(arena.LeftHand, Arena.Front(arena.Enemies[0]), 6);
             Assert.False(arena.Slowmo.enabled);
             Assert.True(Session.FlashAlpha() > 0.3f);
 
@@ -34,13 +34,13 @@ namespace ParryTests
         {
             Arena arena = Session.Charged();
             arena.Camera.gameObject.tag = "Untagged";
-            arena.Swing(arena.LeftHand, Session.Front(arena.Enemies[0]), 6);
+            arena.Swing(arena.LeftHand, Arena.Front(arena.Enemies[0]), 6);
             Assert.Contains("Parry flash attached to camera 'Camera'", Session.Log.ToString());
 
             arena = Session.Charged();
             arena.Camera.gameObject.tag = "Untagged";
             arena.Camera.stereoTargetEye = StereoTargetEyeMask.None;
-            arena.Swing(arena.LeftHand, Session.Front(arena.Enemies[0]), 6);
+            arena.Swing(arena.LeftHand, Arena.Front(arena.Enemies[0]), 6);
             arena.Play(0.5f);
             Assert.Equal(1, Session.Count("Parry flash: no active camera found"));
         }

@@ -13,7 +13,7 @@ namespace ParryTests
             Arena arena = Session.Charged();
             StickHealth enemy = arena.Enemies[0];
             enemy.health = 2000f;
-            arena.Swing(arena.LeftHand, Session.Front(enemy), 6);
+            arena.Swing(arena.LeftHand, Arena.Front(enemy), 6);
 
             Assert.Contains("PARRY hit 'Stickman A'", Session.Log.ToString());
             Assert.Equal(500f, enemy.health);
@@ -30,12 +30,12 @@ namespace ParryTests
         public void IgnoresASlowHandADeadEnemyAndThePlayersOwnBody()
         {
             Arena arena = Session.Charged();
-            arena.Swing(arena.LeftHand, Session.Front(arena.Enemies[0]), 90);
+            arena.Swing(arena.LeftHand, Arena.Front(arena.Enemies[0]), 90);
             Assert.Equal(0, Session.Count("PARRY hit"));
 
             arena = Session.Charged();
             arena.Enemies[0].isDead = true;
-            arena.Swing(arena.LeftHand, Session.Front(arena.Enemies[0]), 6);
+            arena.Swing(arena.LeftHand, Arena.Front(arena.Enemies[0]), 6);
             Assert.Equal(0, Session.Count("PARRY hit"));
 
             arena = Session.Charged();
@@ -58,8 +58,8 @@ namespace ParryTests
         public void AHandThatStaysFastAfterAParryMustSlowBeforeItParriesAgain()
         {
             Arena arena = Session.Charged();
-            Vector3 b = Session.Front(arena.Enemies[1]);
-            arena.LeftHand.position = Session.Front(arena.Enemies[0]);
+            Vector3 b = Arena.Front(arena.Enemies[1]);
+            arena.LeftHand.position = Arena.Front(arena.Enemies[0]);
             for (int i = 0; i < 50; i++)
             {
                 arena.RightHand.position = b + new Vector3(i % 2 == 0 ? 0.05f : -0.05f, 0f, 0f);

@@ -34,17 +34,6 @@ namespace ParryTests
             return arena;
         }
 
-        // Delante del pecho del enemigo, dentro del radio del golpe
-        public static Vector3 Front(Component enemy)
-        {
-            return enemy.transform.position + new Vector3(0.05f, 0.25f, -0.3f);
-        }
-
-        public static float Aura(Transform hand)
-        {
-            return hand.Find("ParryAura").GetComponent<Light>().intensity;
-        }
-
         public static float FlashAlpha()
         {
             return GameObject.Find("ParryFlash").GetComponent<MeshRenderer>().material.color.a;
