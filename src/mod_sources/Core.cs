@@ -357,8 +357,8 @@ namespace ParryMod
             _armed = true;
             _left.HasLast = false; _right.HasLast = false;
             _left.Speed = 0f; _right.Speed = 0f;
-            SetAura(_left, PUNCH_SPEED);
-            SetAura(_right, PUNCH_SPEED);
+            SetAura(_left, 1.40f);
+            SetAura(_right, 1.40f);
             TryVibrate(_left.Controller, 0.35f, 0.08f, 1f);
             TryVibrate(_right.Controller, 0.35f, 0.08f, 1f);
             if (_armSound) Mci.Play(ArmAlias);
