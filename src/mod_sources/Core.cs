@@ -563,11 +563,11 @@ namespace ParryMod
         private IEnumerator FadeLight(Light light, GameObject go)
         {
             float elapsed = 0f;
-            const float t = 0.35f;
-            while (elapsed < t)
+            const float fadeTime = 0.35f;
+            while (elapsed < fadeTime)
             {
                 elapsed += Time.unscaledDeltaTime;
-                if (light != null) light.intensity = 22f * Mathf.Pow(1f - Mathf.Clamp01(elapsed / t), 2f);
+                if (light != null) light.intensity = 22f * Mathf.Pow(1f - Mathf.Clamp01(elapsed / fadeTime), 2f);
                 yield return null;
             }
             if (go != null) UnityEngine.Object.Destroy(go);
